@@ -38,4 +38,20 @@ namespace LansaTra.AccpacAPI
         Combined
 
     }
+
+    public class AccpacConstants
+    {
+        /// <summary>
+        /// Return codes of the user calls; each takes its value from Ecodes so that codes from
+        /// the native side compare equal.
+        /// </summary>
+        public enum AccpacReturnCodes
+        {
+            RetSuccess = Ecodes.SUCCESS,
+
+            RetEOF = Ecodes.EOF,
+
+            RetOpenError = Ecodes.OPEN
+        }
+    }
 }
