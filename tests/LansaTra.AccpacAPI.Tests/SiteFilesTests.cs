@@ -100,7 +100,7 @@ namespace LansaTra.AccpacAPI.Tests
             Install();
             AccpacUsers users = new AccpacUsers();
             Assert.Equal((int)AccpacConstants.AccpacReturnCodes.RetOpenError, users.Open(IntPtr.Zero));
-            Assert.Equal(0, AccpacUsers.GetUsers().Count);
+            Assert.Empty(AccpacUsers.GetUsers());
         }
     }
 }
