@@ -131,12 +131,12 @@ typedef struct
     char domain[MAX_FIELD], winuser[MAX_FIELD], winpw[MAX_FIELD];
 } User;
 
-/* reads the users file, in order of user ID; returns the count, or -1 when it can't be opened */
 static int compare_users(const void *a, const void *b)
 {
     return strcmp(((const User *)a)->id, ((const User *)b)->id);
 }
 
+/* reads the users file, in order of user ID; returns the count, or -1 when it can't be opened */
 static int load_users(User **users)
 {
     char path[4096], line[4096];
@@ -381,6 +381,7 @@ int usrGetNext(uint32_t handle, unsigned char *buff)
 
 /* == orgs */
 
+/* an org handle: allocated by orgOpen, freed by orgClose */
 typedef struct
 {
     int open;
