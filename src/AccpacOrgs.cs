@@ -706,7 +706,7 @@ namespace LansaTra.AccpacAPI
 
         /// <summary>
         /// Returns only SQL Server entries keyed by org ID, or null when the product is not
-        /// installed or any step throws.
+        /// installed, reading the list fails or any step throws.
         /// </summary>
         public static Dictionary<string, AccpacOrg> GetOrgs()
         {
@@ -751,6 +751,10 @@ namespace LansaTra.AccpacAPI
                     if (recstat == 6)
                     {
                         recstat = 0;
+                    }
+                    else
+                    {
+                        return null;
                     }
 
                     accOrgs.Close();

@@ -132,6 +132,8 @@ namespace LansaTra.AccpacAPI
                     // last user
                     if (rc == (int)AccpacConstants.AccpacReturnCodes.RetEOF)
                         rc = (int)AccpacConstants.AccpacReturnCodes.RetSuccess;
+                    else
+                        return null;
 
                     // close Accpac user
                     users.Close();
@@ -200,6 +202,8 @@ namespace LansaTra.AccpacAPI
                     // last user
                     if (rc2 == (int)AccpacConstants.AccpacReturnCodes.RetEOF)
                         rc2 = (int)AccpacConstants.AccpacReturnCodes.RetSuccess;
+                    else
+                        return null;
 
                     // close Accpac user
                     users.Close();
@@ -220,6 +224,8 @@ namespace LansaTra.AccpacAPI
         // use this function to validate user credentials
         public static int ValidateUser(string sUserId, string sPassword)
         {
+            if (sUserId.Length > SIZEOF_USERID)
+                return -1;
             AccpacConfig config = AccpacConfig.GetInstance();
             string sP = (config.SupportsIncreasedPasswordComplexity) ? sPassword : sPassword.ToUpper();
             byte[] baUserId = Encode.StringToMultiByte(sUserId + new string(' ', (int)SIZEOF_USERID - sUserId.Length));
@@ -245,11 +251,6 @@ namespace LansaTra.AccpacAPI
         // use this function to validate Windows user credentials
         public static int ValidateWinUser(string sDomain, string sWindowsUserId, string sPassword)
         {
-            // quick check if provided domain/credentials are the same as current
-            if (Environment.UserName.Equals(sWindowsUserId, StringComparison.CurrentCultureIgnoreCase) &&
-                Environment.UserDomainName.Equals(sDomain, StringComparison.CurrentCultureIgnoreCase))
-                return (int)AccpacConstants.AccpacReturnCodes.RetSuccess;
-
             byte[] baDomain = Encode.StringToMultiByte(sDomain + new string(' ', (int)SIZEOF_DOMAIN - sDomain.Length));
             byte[] baWindowsUserId = Encode.StringToMultiByte(sWindowsUserId + new string(' ', (int)SIZEOF_WINDOWS_USERID - sWindowsUserId.Length));
             byte[] baWindowsPassword = Encode.StringToMultiByte(sPassword + new string(' ', (int)SIZEOF_WINDOWS_PASSWORD - sPassword.Length));
@@ -329,6 +330,8 @@ namespace LansaTra.AccpacAPI
         public static int GetUserTokenForUser(string sUserId, string sPassword, out IntPtr intptrToken)
         {
             intptrToken = IntPtr.Zero;
+            if (sUserId.Length > SIZEOF_USERID)
+                return -1;
             byte[] baUserId = Encode.StringToMultiByte(sUserId + new string(' ', (int)SIZEOF_USERID - sUserId.Length));
             byte[] baPassword = Encode.StringToMultiByte(sPassword + new string(' ', (int)SIZEOF_PASSWORD - sPassword.Length));
             IntPtr ipUserID = Marshal.AllocHGlobal(baUserId.Length);
@@ -598,6 +601,8 @@ namespace LansaTra.AccpacAPI
         private int getWinuserRecord(string userId, AccpacUser user)
         {
             int rc =  isamWinuser.Get(userId);
+            if (rc == (int)AccpacISAM.AccpacISamReturnCodes.ISAM_NO_RECORD)
+                return ((int)AccpacISAM.AccpacISamReturnCodes.SUCCESS);
             if (rc == (int)AccpacISAM.AccpacISamReturnCodes.SUCCESS)
                 extractWinuserRecord(isamWinuser.dataValue, user);
             return (rc);

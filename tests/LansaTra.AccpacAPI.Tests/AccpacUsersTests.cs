@@ -86,6 +86,7 @@ namespace LansaTra.AccpacAPI.Tests
             Assert.Equal(Ecodes.BAD_PW, AccpacUsers.ValidateUser("CLOCK", "Mixed-Case"));
             Assert.Equal(Ecodes.BAD_PW, AccpacUsers.ValidateUser("ADMIN", "other"));
             Assert.Equal(Ecodes.NOT_FOUND, AccpacUsers.ValidateUser("NOBODY", "ADMINPW"));
+            Assert.Equal(-1, AccpacUsers.ValidateUser("ADMINISTRATOR", "ADMINPW"));
 
             InstallWithUsers("7.1", true);
             Assert.Equal(Ecodes.SUCCESS, AccpacUsers.ValidateUser("CLOCK", "Mixed-Case"));
@@ -99,6 +100,7 @@ namespace LansaTra.AccpacAPI.Tests
             Assert.Equal(Ecodes.SUCCESS, AccpacUsers.ValidateWinUser("CORP", "jsmith", "WinPass"));
             Assert.Equal(Ecodes.BAD_PW, AccpacUsers.ValidateWinUser("CORP", "jsmith", "wrong"));
             Assert.Equal(Ecodes.NOT_FOUND, AccpacUsers.ValidateWinUser("CORP", "nobody", "WinPass"));
+            Assert.Equal(Ecodes.NOT_FOUND, AccpacUsers.ValidateWinUser(Environment.UserDomainName, Environment.UserName, "wrong"));
         }
 
         [Fact]
@@ -136,6 +138,7 @@ namespace LansaTra.AccpacAPI.Tests
             Assert.Equal(Ecodes.SUCCESS, AccpacUsers.GetUserTokenForSQLLogin("sa", "SqlPass", out sqlToken));
             Assert.Equal(Ecodes.BAD_PW, AccpacUsers.GetUserTokenForSQLLogin("sa", "wrong", out IntPtr none));
             Assert.Equal(IntPtr.Zero, none);
+            Assert.Equal(-1, AccpacUsers.GetUserTokenForUser("ADMINISTRATOR", "ADMINPW", out none));
 
             AccpacUsers users = new AccpacUsers();
             Assert.Equal(0, users.Open(userToken));

@@ -83,15 +83,18 @@ namespace LansaTra.AccpacAPI.Tests
         }
 
         [Fact]
-        public void WithoutAUsers2FilePhoneAndEmailsAreEmpty()
+        public void WithoutAUsers2FileOrAWinuserRecordUsersAreStillListed()
         {
             string data = Install();
-            WriteIsam(data, "winuser", 281, Winuser("ADMIN", 1), Winuser("USER1", 1));
+            WriteIsam(data, "winuser", 281, Winuser("ADMIN", 1));
 
-            AccpacUser admin = AccpacUsers.GetUsers()["ADMIN"];
+            Dictionary<string, AccpacUser> users = AccpacUsers.GetUsers();
 
+            AccpacUser admin = users["ADMIN"];
             Assert.Equal(AccpacUserAuthenticationMethod.Sage300, admin.AuthenticationMethod);
             Assert.Equal(new[] { "", "", "" }, new[] { admin.PhoneNumber, admin.Email1, admin.Email2 });
+            // USER1 has no winuser record
+            Assert.Equal(AccpacUserAuthenticationMethod.Sage300, users["USER1"].AuthenticationMethod);
         }
 
         [Fact]
