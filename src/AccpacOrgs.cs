@@ -46,15 +46,15 @@ namespace LansaTra.AccpacAPI
             /// told how large a record it receives.
             /// </summary>
             public ushort wSizeOrg;
-            public unsafe fixed byte bOrgID[6];
-            public unsafe fixed byte bDesc[60];
+            public unsafe fixed byte bOrgID[SIZEOF_ORGID];
+            public unsafe fixed byte bDesc[SIZEOF_ORGDESC];
             public ushort wOrgType;
-            public unsafe fixed byte bSystemOrgID[6];
+            public unsafe fixed byte bSystemOrgID[SIZEOF_ORGID];
             public ushort wDriverID;
-            public unsafe fixed byte bDatabase[260];
+            public unsafe fixed byte bDatabase[SIZEOF_DB];
             public ushort wSecLevel;
-            public unsafe fixed byte bSignonID[128];
-            public unsafe fixed byte bSignonPW[64];
+            public unsafe fixed byte bSignonID[SIZEOF_DBUSER];
+            public unsafe fixed byte bSignonPW[SIZEOF_DBPWD];
             public ushort fSecEnabled;
             public ushort wStatus;
         }
@@ -209,7 +209,7 @@ namespace LansaTra.AccpacAPI
                 // code used for a mismatched record, and org keeps its previous value.
                 if (org == null)
                 {
-                    result = 8; // RECORD_IS_DIFFERENT
+                    result = Ecodes.BAD_DATA; // RECORD_IS_DIFFERENT
                 }
             }
 
@@ -236,7 +236,7 @@ namespace LansaTra.AccpacAPI
                 org = this.GetOrgData();
                 if (org == null)
                 {
-                    result = 8; // RECORD_IS_DIFFERENT
+                    result = Ecodes.BAD_DATA; // RECORD_IS_DIFFERENT
                 }
             }
 
@@ -262,7 +262,7 @@ namespace LansaTra.AccpacAPI
                 org = this.GetOrgData();
                 if (org == null)
                 {
-                    result = 8; // RECORD_IS_DIFFERENT
+                    result = Ecodes.BAD_DATA; // RECORD_IS_DIFFERENT
                 }
             }
 
@@ -282,7 +282,7 @@ namespace LansaTra.AccpacAPI
             // already hold the new ID and description.
             if (this.SetOrgData(org) == false)
             {
-                return 8; // RECORD_IS_DIFFERENT
+                return Ecodes.BAD_DATA; // RECORD_IS_DIFFERENT
             }
 
             return orgInsert(this.handleOrg, ref this.orgStruct);
@@ -299,7 +299,7 @@ namespace LansaTra.AccpacAPI
 
             if (this.SetOrgData(org) == false)
             {
-                return 8; // RECORD_IS_DIFFERENT
+                return Ecodes.BAD_DATA; // RECORD_IS_DIFFERENT
             }
 
             return orgUpdate(this.handleOrg, ref this.orgStruct);
@@ -747,8 +747,7 @@ namespace LansaTra.AccpacAPI
                         }
                         recstat = accOrgs.GetNext(ref accOrg);
                     }
-                    // Code 6 is treated as reaching the end of the list.
-                    if (recstat == 6)
+                    if (recstat == Ecodes.EOF)
                     {
                         recstat = 0;
                     }
