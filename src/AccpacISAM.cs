@@ -64,7 +64,7 @@ namespace LansaTra.AccpacAPI
         // get the record whose key equals the given one, padded to the key length
         public int Get(string key)
         {
-            byte[] baKey = Encode.StringToMultiByte(key.PadRight((int)_keyLength));
+            byte[] baKey = Encode.StringToMultiByte(key.PadRight(_keyLength));
             return (isamGet(_handle, _keyNumber, baKey, _keyLength, dataValue));
         }
 

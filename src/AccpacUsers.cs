@@ -22,39 +22,39 @@ namespace LansaTra.AccpacAPI
         private struct UserStructV1
         {
             public UInt16 wSize;
-            [MarshalAs(UnmanagedType.ByValArray, SizeConst = (int)SIZEOF_USERID)]
+            [MarshalAs(UnmanagedType.ByValArray, SizeConst = SIZEOF_USERID)]
             public byte[] bUserID;
-            [MarshalAs(UnmanagedType.ByValArray, SizeConst = (int)SIZEOF_USERNAME)]
+            [MarshalAs(UnmanagedType.ByValArray, SizeConst = SIZEOF_USERNAME)]
             public byte[] bUserName;
-            [MarshalAs(UnmanagedType.ByValArray, SizeConst = (int)SIZEOF_USERS_NOTUSED1)]
+            [MarshalAs(UnmanagedType.ByValArray, SizeConst = SIZEOF_USERS_NOTUSED1)]
             public byte[] bBufUnused;
             public UInt16 wAcctType;
             public UInt16 wAcctStatus;
-            [MarshalAs(UnmanagedType.ByValArray, SizeConst = (int)SIZEOF_LANGID)]
+            [MarshalAs(UnmanagedType.ByValArray, SizeConst = SIZEOF_LANGID)]
             public byte[] bLanguageID;
         }
         [StructLayout(LayoutKind.Sequential, Pack = 1)]
         private struct UserStructV2
         {
             public UInt16 wSize;
-            [MarshalAs(UnmanagedType.ByValArray, SizeConst = (int)SIZEOF_USERID)]
+            [MarshalAs(UnmanagedType.ByValArray, SizeConst = SIZEOF_USERID)]
             public byte[] bUserID;
-            [MarshalAs(UnmanagedType.ByValArray, SizeConst = (int)SIZEOF_USERNAME)]
+            [MarshalAs(UnmanagedType.ByValArray, SizeConst = SIZEOF_USERNAME)]
             public byte[] bUserName;
-            [MarshalAs(UnmanagedType.ByValArray, SizeConst = (int)SIZEOF_USERS_NOTUSED1)]
+            [MarshalAs(UnmanagedType.ByValArray, SizeConst = SIZEOF_USERS_NOTUSED1)]
             public byte[] bBufUnused;
             public UInt16 wAcctType;
             public UInt16 wAcctStatus;
-            [MarshalAs(UnmanagedType.ByValArray, SizeConst = (int)SIZEOF_LANGID)]
+            [MarshalAs(UnmanagedType.ByValArray, SizeConst = SIZEOF_LANGID)]
             public byte[] bLanguageID;
-            [MarshalAs(UnmanagedType.ByValArray, SizeConst = (int)1)]
+            [MarshalAs(UnmanagedType.ByValArray, SizeConst = 1)]
             public byte[] align1;
             public UInt16 wAuthMethod;
-            [MarshalAs(UnmanagedType.ByValArray, SizeConst = (int)SIZEOF_PHONE_NUMBER)]
+            [MarshalAs(UnmanagedType.ByValArray, SizeConst = SIZEOF_PHONE_NUMBER)]
             public byte[] bPhoneNumber;
-            [MarshalAs(UnmanagedType.ByValArray, SizeConst = (int)SIZEOF_EMAIL)]
+            [MarshalAs(UnmanagedType.ByValArray, SizeConst = SIZEOF_EMAIL)]
             public byte[] bEmail1;
-            [MarshalAs(UnmanagedType.ByValArray, SizeConst = (int)SIZEOF_EMAIL)]
+            [MarshalAs(UnmanagedType.ByValArray, SizeConst = SIZEOF_EMAIL)]
             public byte[] bEmail2;
         }
         // sizes of the structure members
@@ -228,8 +228,8 @@ namespace LansaTra.AccpacAPI
                 return -1;
             AccpacConfig config = AccpacConfig.GetInstance();
             string sP = (config.SupportsIncreasedPasswordComplexity) ? sPassword : sPassword.ToUpper();
-            byte[] baUserId = Encode.StringToMultiByte(sUserId + new string(' ', (int)SIZEOF_USERID - sUserId.Length));
-            byte[] baPassword = Encode.StringToMultiByte(sP + new string(' ', (int)SIZEOF_PASSWORD - sP.Length));
+            byte[] baUserId = Encode.StringToMultiByte(sUserId + new string(' ', SIZEOF_USERID - sUserId.Length));
+            byte[] baPassword = Encode.StringToMultiByte(sP + new string(' ', SIZEOF_PASSWORD - sP.Length));
             IntPtr ipUserID = Marshal.AllocHGlobal(baUserId.Length);
             IntPtr ipPassword = Marshal.AllocHGlobal(baPassword.Length);
             try
@@ -251,9 +251,9 @@ namespace LansaTra.AccpacAPI
         // use this function to validate Windows user credentials
         public static int ValidateWinUser(string sDomain, string sWindowsUserId, string sPassword)
         {
-            byte[] baDomain = Encode.StringToMultiByte(sDomain + new string(' ', (int)SIZEOF_DOMAIN - sDomain.Length));
-            byte[] baWindowsUserId = Encode.StringToMultiByte(sWindowsUserId + new string(' ', (int)SIZEOF_WINDOWS_USERID - sWindowsUserId.Length));
-            byte[] baWindowsPassword = Encode.StringToMultiByte(sPassword + new string(' ', (int)SIZEOF_WINDOWS_PASSWORD - sPassword.Length));
+            byte[] baDomain = Encode.StringToMultiByte(sDomain + new string(' ', SIZEOF_DOMAIN - sDomain.Length));
+            byte[] baWindowsUserId = Encode.StringToMultiByte(sWindowsUserId + new string(' ', SIZEOF_WINDOWS_USERID - sWindowsUserId.Length));
+            byte[] baWindowsPassword = Encode.StringToMultiByte(sPassword + new string(' ', SIZEOF_WINDOWS_PASSWORD - sPassword.Length));
             IntPtr ipDomain = Marshal.AllocHGlobal(baDomain.Length);
             IntPtr ipWindowsUserId = Marshal.AllocHGlobal(baWindowsUserId.Length);
             IntPtr ipWindowsPassword = Marshal.AllocHGlobal(baWindowsPassword.Length);
@@ -292,9 +292,9 @@ namespace LansaTra.AccpacAPI
         // use this function to retrieve the Accpac user id using a windows user and domain
         public static int GetUserID(string sDomain, string sWindowsUserId, out string sUserId)
         {
-            byte[] baDomain = Encode.StringToMultiByte(sDomain + new string(' ', (int)SIZEOF_DOMAIN - sDomain.Length));
-            byte[] baWindowsUserId = Encode.StringToMultiByte(sWindowsUserId + new string(' ', (int)SIZEOF_WINDOWS_USERID - sWindowsUserId.Length));
-            byte[] baUserID = Encode.StringToMultiByte(new string(' ', (int)SIZEOF_USERID));
+            byte[] baDomain = Encode.StringToMultiByte(sDomain + new string(' ', SIZEOF_DOMAIN - sDomain.Length));
+            byte[] baWindowsUserId = Encode.StringToMultiByte(sWindowsUserId + new string(' ', SIZEOF_WINDOWS_USERID - sWindowsUserId.Length));
+            byte[] baUserID = Encode.StringToMultiByte(new string(' ', SIZEOF_USERID));
             IntPtr ipDomain = Marshal.AllocHGlobal(baDomain.Length);
             IntPtr ipWindowsUserId = Marshal.AllocHGlobal(baWindowsUserId.Length);
             IntPtr ipUserID = Marshal.AllocHGlobal(baUserID.Length);
@@ -332,8 +332,8 @@ namespace LansaTra.AccpacAPI
             intptrToken = IntPtr.Zero;
             if (sUserId.Length > SIZEOF_USERID)
                 return -1;
-            byte[] baUserId = Encode.StringToMultiByte(sUserId + new string(' ', (int)SIZEOF_USERID - sUserId.Length));
-            byte[] baPassword = Encode.StringToMultiByte(sPassword + new string(' ', (int)SIZEOF_PASSWORD - sPassword.Length));
+            byte[] baUserId = Encode.StringToMultiByte(sUserId + new string(' ', SIZEOF_USERID - sUserId.Length));
+            byte[] baPassword = Encode.StringToMultiByte(sPassword + new string(' ', SIZEOF_PASSWORD - sPassword.Length));
             IntPtr ipUserID = Marshal.AllocHGlobal(baUserId.Length);
             IntPtr ipPassword = Marshal.AllocHGlobal(baPassword.Length);
             try
@@ -417,7 +417,7 @@ namespace LansaTra.AccpacAPI
                     return -1;
 
                 bool bIsVersion71OrHigher = ((config.VersionMajor == 7) && (config.VersionMinor >= 1) 
-                    || (config.VersionMajor > 7)? true : false);
+                    || (config.VersionMajor > 7));
                 int rc;
 
                 // if v7.1 or higher and token has been provided, use usrOpenByToken
@@ -591,11 +591,11 @@ namespace LansaTra.AccpacAPI
         private void extractUser2Record(byte[] buffer, AccpacUser user)
         {
             int i = SIZEOF_USERID;
-            user.PhoneNumber = System.Text.Encoding.Default.GetString(buffer, i, (int)SIZEOF_PHONE_NUMBER).TrimEnd();
-            i += (int)SIZEOF_PHONE_NUMBER;
-            user.Email1 = System.Text.Encoding.Default.GetString(buffer, i, (int)SIZEOF_EMAIL).TrimEnd();
-            i += (int)SIZEOF_EMAIL;
-            user.Email2 = System.Text.Encoding.Default.GetString(buffer, i, (int)SIZEOF_EMAIL).TrimEnd();
+            user.PhoneNumber = System.Text.Encoding.Default.GetString(buffer, i, SIZEOF_PHONE_NUMBER).TrimEnd();
+            i += SIZEOF_PHONE_NUMBER;
+            user.Email1 = System.Text.Encoding.Default.GetString(buffer, i, SIZEOF_EMAIL).TrimEnd();
+            i += SIZEOF_EMAIL;
+            user.Email2 = System.Text.Encoding.Default.GetString(buffer, i, SIZEOF_EMAIL).TrimEnd();
         }
         // extract winuser info from instance variable 'isamWinUser'  
         private int getWinuserRecord(string userId, AccpacUser user)
@@ -611,8 +611,8 @@ namespace LansaTra.AccpacAPI
         private void extractWinuserRecord(byte[] buffer, AccpacUser user)
         {
             int i = SIZEOF_USERID;
-            i += (int)SIZEOF_DOMAIN;
-            i += (int)SIZEOF_WINDOWS_USERID;
+            i += SIZEOF_DOMAIN;
+            i += SIZEOF_WINDOWS_USERID;
             UInt16 uint16 = BitConverter.ToUInt16(buffer, i);
             bool bSage300 = ((uint16 & 0x1) != 0);
             bool bWindows = ((uint16 & 0x2) != 0);
@@ -719,14 +719,14 @@ namespace LansaTra.AccpacAPI
                 {
                     UserStructV1 u = new UserStructV1();
                     u.wSize = (UInt16)System.Runtime.InteropServices.Marshal.SizeOf(typeof(UserStructV1));
-                    u.bUserID = Encode.StringToMultiByte(sUserId.PadRight((int)SIZEOF_USERID));
+                    u.bUserID = Encode.StringToMultiByte(sUserId.PadRight(SIZEOF_USERID));
                     buff = StructToBytes(u);
                 }
                 else
                 {
                     UserStructV2 u = new UserStructV2();
                     u.wSize = (UInt16)System.Runtime.InteropServices.Marshal.SizeOf(typeof(UserStructV2));
-                    u.bUserID = Encode.StringToMultiByte(sUserId.PadRight((int)SIZEOF_USERID));
+                    u.bUserID = Encode.StringToMultiByte(sUserId.PadRight(SIZEOF_USERID));
                     buff = StructToBytes(u);
                 }
                 rc = usrGet(_handleUser, buff);
@@ -752,14 +752,14 @@ namespace LansaTra.AccpacAPI
                 {
                     UserStructV1 u = new UserStructV1();
                     u.wSize = (UInt16)System.Runtime.InteropServices.Marshal.SizeOf(typeof(UserStructV1));
-                    u.bUserID = Encode.StringToMultiByte(sUserId.PadRight((int)SIZEOF_USERID));
+                    u.bUserID = Encode.StringToMultiByte(sUserId.PadRight(SIZEOF_USERID));
                     buff = StructToBytes(u);
                 }
                 else
                 {
                     UserStructV2 u = new UserStructV2();
                     u.wSize = (UInt16)System.Runtime.InteropServices.Marshal.SizeOf(typeof(UserStructV2));
-                    u.bUserID = Encode.StringToMultiByte(sUserId.PadRight((int)SIZEOF_USERID));
+                    u.bUserID = Encode.StringToMultiByte(sUserId.PadRight(SIZEOF_USERID));
                     buff = StructToBytes(u);
                 }
                 rc = usrGetGE(_handleUser, buff);
@@ -783,14 +783,14 @@ namespace LansaTra.AccpacAPI
                 {
                     UserStructV1 u = new UserStructV1();
                     u.wSize = (UInt16)System.Runtime.InteropServices.Marshal.SizeOf(typeof(UserStructV1));
-                    u.bUserID = Encode.StringToMultiByte(user.UserId.PadRight((int)SIZEOF_USERID));
+                    u.bUserID = Encode.StringToMultiByte(user.UserId.PadRight(SIZEOF_USERID));
                     buff = StructToBytes(u);
                 }
                 else
                 {
                     UserStructV2 u = new UserStructV2();
                     u.wSize = (UInt16)System.Runtime.InteropServices.Marshal.SizeOf(typeof(UserStructV2));
-                    u.bUserID = Encode.StringToMultiByte(user.UserId.PadRight((int)SIZEOF_USERID));
+                    u.bUserID = Encode.StringToMultiByte(user.UserId.PadRight(SIZEOF_USERID));
                     buff = StructToBytes(u);
                 }
                 rc = usrGetNext(_handleUser, buff);
