@@ -613,9 +613,9 @@ namespace LansaTra.AccpacAPI
             int i = SIZEOF_USERID;
             i += SIZEOF_DOMAIN;
             i += SIZEOF_WINDOWS_USERID;
-            UInt16 uint16 = BitConverter.ToUInt16(buffer, i);
-            bool bSage300 = ((uint16 & 0x1) != 0);
-            bool bWindows = ((uint16 & 0x2) != 0);
+            UInt16 wAuthMethod = BitConverter.ToUInt16(buffer, i);
+            bool bSage300 = ((wAuthMethod & 0x1) != 0);
+            bool bWindows = ((wAuthMethod & 0x2) != 0);
             if (bSage300 && bWindows)
                 user.AuthenticationMethod = AccpacUserAuthenticationMethod.Both;
             else if (bWindows)
